@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 
 namespace FileFormats {
     public abstract class FileFormat {
@@ -19,6 +21,13 @@ namespace FileFormats {
 
         public abstract FormatFlags Flags {
             get;
+        }
+
+        /// <summary>
+        /// Loads all frames of a stream; refused by formats that load otherwise.
+        /// </summary>
+        public virtual FramesInfo LoadFromStream(Stream stream, out List<FrameItem> frames) {
+            throw new NotSupportedException(FriendlyName + ": LoadFromStream not supported");
         }
 
         /// <summary>

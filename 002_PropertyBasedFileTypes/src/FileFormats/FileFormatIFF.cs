@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Collections.Generic;
 
 using PaintDotNet;
-using PaintDotNet.Data;
 
 namespace FileFormats
 {
