@@ -38,7 +38,7 @@ namespace FileFormats
                 long overallMs = 0;
                 foreach (var frame in frames)
                 {
-                    overallMs += frame.DurationMs;
+                    overallMs += frame.Duration;
                 }
                 return new FramesInfo()
                 {
@@ -66,7 +66,7 @@ namespace FileFormats
             var libawebp = new LIBAWEBP();
 
             var bytes = new byte[stream.Length];
-            stream.Read(bytes);
+            stream.Read(bytes, 0, bytes.Length);
 
             // The array stays pinned for the whole decode, because WebPData holds a raw pointer
             // that the decoder and demuxer keep reading from.
@@ -75,7 +75,7 @@ namespace FileFormats
                 var webp_data = new LIBAWEBP.WebPData(pBytes, bytes.Length);
 
                 var bitstreamFeatures = new LIBAWEBP.WebPBitstreamFeatures();
-                if (libawebp.WebPGetFeatures(webp_data, ref bitstreamFeatures) != LIBAWEBP.WebPStatusCode.VP8_STATUS_OK)
+                if (libawebp.WebPGetFeatures(webp_data, ref bitstreamFeatures) != LIBAWEBP.VP8StatusCode.VP8_STATUS_OK)
                 {
                     throw new Exception("Failed to get WebP features");
                 }
@@ -124,7 +124,7 @@ namespace FileFormats
                     var bmp = BgraFromData(imageBuffer, srcStride, (int)animInfo.canvas_width, (int)animInfo.canvas_height);
 
                     FrameItem item = new FrameItem(bmp);
-                    item.DurationMs = duration_ms;
+                    item.Duration = duration_ms;
                     // CurrentMs is the frame's start time, the sum of the earlier durations. With
                     // the example above, that is 0, 100 and 250.
                     item.CurrentMs = time;
