@@ -151,7 +151,7 @@ namespace FileFormats
                         dpi = new SizeF((float)imageInfo.exifXResolution, (float)imageInfo.exifYResolution);
                         break;
                     case 3:
-                        dpi = new SizeF((float)(imageInfo.exifXResolution / 2.54), (float)(imageInfo.exifYResolution / 2.54));
+                        dpi = new SizeF((float)(imageInfo.exifXResolution * 2.54), (float)(imageInfo.exifYResolution * 2.54));
                         break;
                     default:
                         break;
@@ -293,7 +293,7 @@ namespace FileFormats
 
                 if (!string.IsNullOrEmpty(exifImageDescription))
                 {
-                    exif.RootIFD.AddASCII(259, exifImageDescription);   // ImageDescription
+                    exif.RootIFD.AddASCII(270, exifImageDescription);   // ImageDescription
                 }
 
                 // The muxer receives the EXIF block only when serialization produced bytes.
@@ -319,7 +319,7 @@ namespace FileFormats
             {
                 switch (imageTagId)
                 {
-                    case 259:   // ImageDescription
+                    case 270:   // ImageDescription
                         imageIFD.GetASCII(ref exifImageDescription);
                         return true;
                     case 274:   // Orientation
