@@ -28,7 +28,9 @@ namespace ControlExtensions
         /// </summary>
         private Dictionary<string, string> ReadDictionary(string language, Assembly assembly)
         {
-            UiHelpers.MapKeyToText("library");
+            // Skipped while this is the helpers' own context, whose lookup would read this
+            // dictionary again without end.
+            if (UiHelpers.Context != this) UiHelpers.MapKeyToText("library");
             var path0 = assembly.Location;
 
             var path1 = !string.IsNullOrEmpty(DlcName)
