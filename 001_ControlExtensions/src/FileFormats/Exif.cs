@@ -21,6 +21,7 @@ namespace FileFormats
         private const ushort TypeLONG = 4;
         private const ushort TypeRATIONAL = 5;
         private const ushort TypeUNDEFINED = 7;
+        private const ushort TypeIFD = 13;
 
         /// <summary>Bytes of one value of each TIFF type (index is the type).</summary>
         private static readonly int[] TypeSizes = { 0, 1, 1, 2, 4, 8, 1, 1, 2, 4, 8, 4, 8, 4 };
@@ -101,7 +102,7 @@ namespace FileFormats
             /// <summary>Visits the tags of the sub directory the visited tag points to (such as 34665, EXIF IFD).</summary>
             public void GetTags(TagHandler callback)
             {
-                if (type == TypeLONG || type == 13)
+                if (type == TypeLONG || type == TypeIFD)
                     new IFD(exif, exif.ReadU32(valueOffset)).Visit(callback);
             }
 
@@ -154,35 +155,26 @@ namespace FileFormats
         /// <summary>A directory being written; its tags are stored in ascending order.</summary>
         public class TiffIFD
         {
-            internal class Entry
-            {
-                public ushort Type;
-                public uint Count;
-                public object Value;
-            }
+            /// <summary>Each tag's TIFF type and value (a TiffIFD for a sub directory).</summary>
+            internal readonly SortedDictionary<ushort, (ushort Type, object Value)> Entries = new SortedDictionary<ushort, (ushort Type, object Value)>();
 
-            internal readonly SortedDictionary<ushort, Entry> Entries = new SortedDictionary<ushort, Entry>();
+            private void Add(ushort tagId, ushort type, object value) => Entries[tagId] = (type, value);
 
-            private void Add(ushort tagId, ushort type, uint count, object value)
-            {
-                Entries[tagId] = new Entry { Type = type, Count = count, Value = value };
-            }
+            public void AddSHORT(ushort tagId, ushort value) => Add(tagId, TypeSHORT, value);
 
-            public void AddSHORT(ushort tagId, ushort value) => Add(tagId, TypeSHORT, 1, value);
+            public void AddLONG(ushort tagId, uint value) => Add(tagId, TypeLONG, value);
 
-            public void AddLONG(ushort tagId, uint value) => Add(tagId, TypeLONG, 1, value);
+            public void AddRATIONAL(ushort tagId, double value) => Add(tagId, TypeRATIONAL, value);
 
-            public void AddRATIONAL(ushort tagId, double value) => Add(tagId, TypeRATIONAL, 1, value);
+            public void AddASCII(ushort tagId, string value) => Add(tagId, TypeASCII, value);
 
-            public void AddASCII(ushort tagId, string value) => Add(tagId, TypeASCII, (uint)value.Length + 1, value);
-
-            public void AddUNDEFINED(ushort tagId, byte[] value) => Add(tagId, TypeUNDEFINED, (uint)value.Length, value);
+            public void AddUNDEFINED(ushort tagId, byte[] value) => Add(tagId, TypeUNDEFINED, value);
 
             /// <summary>Adds a tag pointing to a new sub directory, which is returned.</summary>
             public TiffIFD AddIFD(ushort tagId)
             {
                 var ifd = new TiffIFD();
-                Add(tagId, TypeLONG, 1, ifd);
+                Add(tagId, TypeLONG, ifd);
                 return ifd;
             }
         }
@@ -247,28 +239,23 @@ namespace FileFormats
             long entryOffset = ifdOffset + 2;
             foreach (var tag in ifd.Entries)
             {
-                byte[] field;
-                if (tag.Value.Value is TiffIFD subIFD)
+                byte[] value = tag.Value.Value is TiffIFD subIFD
+                    ? Bytes(WriteIFD(output, subIFD, bigEndian), 4, bigEndian)
+                    : ValueBytes(tag.Value.Value, bigEndian);
+                uint count = (uint)(value.Length / TypeSizes[tag.Value.Type]);
+                if (value.Length > 4)
                 {
-                    field = Bytes(WriteIFD(output, subIFD, bigEndian), 4, bigEndian);
-                }
-                else
-                {
-                    field = ValueBytes(tag.Value.Value, bigEndian);
-                    if (field.Length > 4)
-                    {
-                        output.Position = output.Length + (output.Length & 1);
-                        byte[] value = field;
-                        field = Bytes((uint)output.Position, 4, bigEndian);
-                        Write(output, value);
-                    }
+                    output.Position = output.Length + (output.Length & 1);
+                    uint valueOffset = (uint)output.Position;
+                    Write(output, value);
+                    value = Bytes(valueOffset, 4, bigEndian);
                 }
 
                 output.Position = entryOffset;
                 Write(output, Bytes(tag.Key, 2, bigEndian));
                 Write(output, Bytes(tag.Value.Type, 2, bigEndian));
-                Write(output, Bytes(tag.Value.Count, 4, bigEndian));
-                Write(output, field);
+                Write(output, Bytes(count, 4, bigEndian));
+                Write(output, value);
                 entryOffset += 12;
             }
             return ifdOffset;
