@@ -10,7 +10,6 @@ namespace PaintDotNet
     {
         Pixel,
         Inch,
-        Centimeter,
     }
 
     public class Document

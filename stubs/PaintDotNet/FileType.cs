@@ -10,7 +10,6 @@ namespace PaintDotNet
     [Flags]
     public enum FileTypeFlags
     {
-        None = 0,
         SupportsLayers = 1,
         SupportsLoading = 2,
     }
