@@ -132,7 +132,7 @@ namespace ControlExtensions
                                     keyIndent = 0;
                                     break;
                                 case '=':
-                                    if (languageFound)
+                                    if (languageFound && !readLocale)
                                     {
                                         // Lines starting with '=' continue the value of the last
                                         // key. One is used only at the depth matching the number
@@ -148,11 +148,12 @@ namespace ControlExtensions
                                             }
                                         }
                                     }
-                                    else if (readLocale)
+                                    else if (readLocale && !languageFound)
                                     {
                                         keyIndent++;
                                         // Alias lines are recognised only while readLocale is
-                                        // still set, meaning before any key line in the section.
+                                        // still set, meaning before any key line in the section;
+                                        // those after the matching one are passed over.
                                         languageFound = trimmed.Remove(0, 1).TrimStart().StartsWith(language, StringComparison.OrdinalIgnoreCase);
                                     }
                                     break;
