@@ -11,7 +11,7 @@ using static Plugins;
 /// <summary>The IFF plug-in, through its factory and FileType.Load as the host joins them.</summary>
 public class IffTests
 {
-    private static Document Open(string extension, byte[] file) => Plugins.Open(new iff::PropertyBasedFileTypes.FileTypeFactory(), extension, file);
+    private static Document Open(string extension, byte[] file, bool trickle = false) => Plugins.Open(new iff::PropertyBasedFileTypes.FileTypeFactory(), extension, file, trickle);
 
     private static byte[] Chunk(string id, params byte[][] parts)
     {
@@ -210,6 +210,7 @@ public class IffTests
         AssertColour(0x000000, Pixel(document, 2, 7, 0));
         AssertColour(0xFFFFFF, Pixel(document, 2, 0, 1));
         AssertColour(0xFFFFFF, Pixel(document, 2, 8, 1));
+        AssertColour(0xFFFFFF, Pixel(Open(".anim", anim, trickle: true), 2, 8, 1));
     }
 
     public static readonly TheoryData<string, byte[], string> Errors = new TheoryData<string, byte[], string>

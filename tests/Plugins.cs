@@ -10,10 +10,18 @@ using Xunit;
 /// <summary>What the tests of both plug-ins share: the host's part, and the plug-in info.</summary>
 public static class Plugins
 {
-    internal static Document Open(IFileTypeFactory factory, string extension, byte[] file)
+    /// <summary>Opens the file as the host does; with trickle, from a stream that gives at most 3 bytes a read.</summary>
+    internal static Document Open(IFileTypeFactory factory, string extension, byte[] file, bool trickle = false)
     {
         FileType fileType = factory.GetFileTypeInstances().Single(t => t.Extensions.Contains(extension));
-        return fileType.Load(new MemoryStream(file));
+        return fileType.Load(trickle ? new Trickle(file) : new MemoryStream(file));
+    }
+
+    private class Trickle : MemoryStream
+    {
+        public Trickle(byte[] file) : base(file) { }
+
+        public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 3));
     }
 
     internal static Color Pixel(Document document, int layer, int x, int y) =>

@@ -21,7 +21,7 @@ public class WebpTests
     private static byte[] Fixture(string name) =>
         File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(typeof(WebpTests).Assembly.Location), "data", name));
 
-    private static Document Open(byte[] file) => Plugins.Open(new webp::PropertyBasedFileTypes.FileTypeFactory(), ".webp", file);
+    private static Document Open(byte[] file, bool trickle = false) => Plugins.Open(new webp::PropertyBasedFileTypes.FileTypeFactory(), ".webp", file, trickle);
 
     private static List<FrameItem> Frames(byte[] file)
     {
@@ -57,6 +57,7 @@ public class WebpTests
         AssertColour(0x0000FF, Pixel(document, 0, 7, 3));
         Assert.Equal(MeasurementUnit.Inch, document.DpuUnit);
         Assert.Equal(new[] { 300.0, 300.0 }, new[] { document.DpuX, document.DpuY });
+        AssertColour(0x0000FF, Pixel(Open(Fixture("still.webp"), trickle: true), 0, 7, 3));
     }
 
     [Fact]

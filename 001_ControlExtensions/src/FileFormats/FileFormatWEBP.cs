@@ -66,7 +66,7 @@ namespace FileFormats
             var libawebp = new LIBAWEBP();
 
             var bytes = new byte[stream.Length];
-            stream.Read(bytes, 0, bytes.Length);
+            ReadFully(stream, bytes, bytes.Length);
 
             // The array stays pinned for the whole decode, because WebPData holds a raw pointer
             // that the decoder and demuxer keep reading from.

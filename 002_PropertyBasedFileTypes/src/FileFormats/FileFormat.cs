@@ -31,6 +31,18 @@ namespace FileFormats {
         }
 
         /// <summary>
+        /// Reads count bytes into buffer, calling Read again while it returns fewer, as it may;
+        /// returns the number read, less than count only where the stream ends.
+        /// </summary>
+        protected static int ReadFully(Stream stream, byte[] buffer, int count) {
+            int total = 0, read;
+            while (total < count && (read = stream.Read(buffer, total, count - total)) > 0) {
+                total += read;
+            }
+            return total;
+        }
+
+        /// <summary>
         /// Values are distinct bits so a format can combine several, such as Bitmap | Animation.
         /// </summary>
         [Flags]

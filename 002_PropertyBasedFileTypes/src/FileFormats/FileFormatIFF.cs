@@ -114,7 +114,7 @@ namespace FileFormats
                 this.pad0 = ReadU8(stream);
                 this.bits = ReadHLU32(stream);
                 this.pad16 = new byte[16];
-                if (stream.Read(this.pad16, 0, 16) != 16)
+                if (ReadFully(stream, this.pad16, 16) != 16)
                     throw new Exception("Not enough data");
             }
         }
@@ -638,7 +638,7 @@ namespace FileFormats
         unsafe private void ReadAndApplyChunkDLTA5(Stream stream, long chunkSize, ChunkBMHD bmhd, byte[] scanLinesBuffer)
         {
             byte[] data = new byte[chunkSize];
-            if (stream.Read(data, 0, (int)chunkSize) != (int)chunkSize)
+            if (ReadFully(stream, data, (int)chunkSize) != (int)chunkSize)
                 throw new Exception("DLTA chunk not enough data");
 
             fixed (byte* wuck0 = scanLinesBuffer)
@@ -706,7 +706,7 @@ namespace FileFormats
             int width=bmhd.width;
             int planes=bmhd.planes;
             byte[] data = new byte[chunkSize];
-            if (stream.Read(data, 0, (int)chunkSize) != (int)chunkSize)
+            if (ReadFully(stream, data, (int)chunkSize) != (int)chunkSize)
                 throw new Exception("DLTA chunk not enough data");
 
             fixed (byte* wuck0 = scanLinesBuffer,dp0 = data)
@@ -851,7 +851,7 @@ namespace FileFormats
             int width=bmhd.width;
             int planes=bmhd.planes;
             byte[] buf = new byte[chunkSize];
-            if (stream.Read(buf, 0, (int)chunkSize) != (int)chunkSize)
+            if (ReadFully(stream, buf, (int)chunkSize) != (int)chunkSize)
                 throw new Exception("DLTA chunk not enough data");
 
             fixed (byte* wuck0 = scanLinesBuffer,dp0 = buf)
@@ -1102,7 +1102,7 @@ namespace FileFormats
                         if (CMAPcount == 0)
                         {
                             this._cmap = new byte[chunkSize];
-                            if (stream.Read(this._cmap, 0, (int) chunkSize) != (int)chunkSize)
+                            if (ReadFully(stream, this._cmap, (int) chunkSize) != (int)chunkSize)
                                 throw new Exception("CMAP not enough data");
                             Verbose("CMAP: " + (chunkSize / 3) + " colors");
                         }
@@ -1267,7 +1267,7 @@ namespace FileFormats
                     case FileFormatIFF.chunkTEXT:
                         {
                             byte[] text = new byte[chunkSize];
-                            if (stream.Read(text, 0, (int)chunkSize) != (int)chunkSize)
+                            if (ReadFully(stream, text, (int)chunkSize) != (int)chunkSize)
                                 throw new Exception("Not enough data");
                             Verbose(this.HLChunkToString(chunkId)+": '"+System.Text.Encoding.ASCII.GetString(text)+"'");
                         }
