@@ -277,53 +277,51 @@ namespace ControlExtensions
         {
             base.OnPaint(e);
 
-            // While the controls are hidden, the image border below is not drawn either.
-            if (!ShowButtons)
-            {
-                return;
-            }
-
             Graphics g = e.Graphics;
 
-            using (var accentPen = new Pen(ButtonAccentColor, penWidthScaled))
-            using (var forePen = new Pen(ButtonForeColor, penWidthScaled))
-            using (var backPen = new Pen(ButtonBackColor, 2 * penWidthScaled))
-            using (var foreBrush = new SolidBrush(ButtonForeColor))
+            // While the controls are hidden, only the image border below is drawn.
+            if (ShowButtons)
             {
-                accentPen.StartCap = System.Drawing.Drawing2D.LineCap.Round;
-                accentPen.EndCap = System.Drawing.Drawing2D.LineCap.Round;
-                forePen.StartCap = System.Drawing.Drawing2D.LineCap.Round;
-                forePen.EndCap = System.Drawing.Drawing2D.LineCap.Round;
-                backPen.StartCap = System.Drawing.Drawing2D.LineCap.Round;
-                backPen.EndCap = System.Drawing.Drawing2D.LineCap.Round;
-
-                const int radius = THUMBRADIUS_100;
-                int radiusScaled = ScaleInt(radius);
-                int widthScaled = 2 * radiusScaled;
-
-                // With r = radiusScaled, the slider runs from 6r to Width − 2r, centred at Height
-                // − 2r. At 100% that is r = 12, x0 = 72, and slider width = Width − 96.
-                int x0 = ClientRectangle.X + widthScaled + 2 * widthScaled;
-                int y = ClientRectangle.Y + ClientRectangle.Height - widthScaled;
-                int width = ClientRectangle.Width - x0 - widthScaled;
-
-                g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-
-                var sliderRect = new Rectangle(x0, y - radiusScaled, width, radiusScaled * 2);
-                DrawTimeSlider(g, sliderRect, backPen, forePen, accentPen);
-
-                var playButtonRect = new Rectangle(widthScaled, y - radiusScaled, 2 * radiusScaled, 2 * radiusScaled);
-                // The button shrinks by 2 pen widths on each side so the outline stays inside its
-                // cell. At 100% it goes from 24 to 16 px.
-                playButtonRect.Inflate(-2 * penWidthScaled, -2 * penWidthScaled);
-
-                if (AnimationPlaying)
+                using (var accentPen = new Pen(ButtonAccentColor, penWidthScaled))
+                using (var forePen = new Pen(ButtonForeColor, penWidthScaled))
+                using (var backPen = new Pen(ButtonBackColor, 2 * penWidthScaled))
+                using (var foreBrush = new SolidBrush(ButtonForeColor))
                 {
-                    DrawPauseButton(g, playButtonRect, backPen, forePen, foreBrush);
-                }
-                else
-                {
-                    DrawPlayButton(g, playButtonRect, backPen, forePen, foreBrush);
+                    accentPen.StartCap = System.Drawing.Drawing2D.LineCap.Round;
+                    accentPen.EndCap = System.Drawing.Drawing2D.LineCap.Round;
+                    forePen.StartCap = System.Drawing.Drawing2D.LineCap.Round;
+                    forePen.EndCap = System.Drawing.Drawing2D.LineCap.Round;
+                    backPen.StartCap = System.Drawing.Drawing2D.LineCap.Round;
+                    backPen.EndCap = System.Drawing.Drawing2D.LineCap.Round;
+
+                    const int radius = THUMBRADIUS_100;
+                    int radiusScaled = ScaleInt(radius);
+                    int widthScaled = 2 * radiusScaled;
+
+                    // With r = radiusScaled, the slider runs from 6r to Width − 2r, centred at Height
+                    // − 2r. At 100% that is r = 12, x0 = 72, and slider width = Width − 96.
+                    int x0 = ClientRectangle.X + widthScaled + 2 * widthScaled;
+                    int y = ClientRectangle.Y + ClientRectangle.Height - widthScaled;
+                    int width = ClientRectangle.Width - x0 - widthScaled;
+
+                    g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+
+                    var sliderRect = new Rectangle(x0, y - radiusScaled, width, radiusScaled * 2);
+                    DrawTimeSlider(g, sliderRect, backPen, forePen, accentPen);
+
+                    var playButtonRect = new Rectangle(widthScaled, y - radiusScaled, 2 * radiusScaled, 2 * radiusScaled);
+                    // The button shrinks by 2 pen widths on each side so the outline stays inside its
+                    // cell. At 100% it goes from 24 to 16 px.
+                    playButtonRect.Inflate(-2 * penWidthScaled, -2 * penWidthScaled);
+
+                    if (AnimationPlaying)
+                    {
+                        DrawPauseButton(g, playButtonRect, backPen, forePen, foreBrush);
+                    }
+                    else
+                    {
+                        DrawPlayButton(g, playButtonRect, backPen, forePen, foreBrush);
+                    }
                 }
             }
 
