@@ -104,45 +104,50 @@ namespace FileFormats
                 long time = 0;
                 int timestamp_prev = 0, fcount = 0;
 
-                while (libawebp.WebPAnimDecoderHasMoreFrames(animDecoder))
+                var imageInfo = new ImageInfo();
+                try
                 {
-                    ++fcount;
-
-                    if (!libawebp.WebPAnimDecoderGetNext(animDecoder, out var imageBuffer, out var timestamp_ms))
+                    while (libawebp.WebPAnimDecoderHasMoreFrames(animDecoder))
                     {
-                        throw new Exception("Failed to get next frame " + fcount);
+                        ++fcount;
+
+                        if (!libawebp.WebPAnimDecoderGetNext(animDecoder, out var imageBuffer, out var timestamp_ms))
+                        {
+                            throw new Exception("Failed to get next frame " + fcount);
+                        }
+
+                        // Each frame's duration is the gap between its end timestamp and the previous
+                        // one's. For example, timestamps 100, 250 and 400 give durations 100, 150 and
+                        // 150.
+                        var duration_ms = (int)(timestamp_ms - timestamp_prev);
+                        timestamp_prev = (int)timestamp_ms;
+                        // BGRA output uses 4 bytes per pixel with no row padding, so a 320-pixel-wide
+                        // canvas has a 1280-byte stride.
+                        var srcStride = (int)animInfo.canvas_width * 4;
+                        var bmp = BgraFromData(imageBuffer, srcStride, (int)animInfo.canvas_width, (int)animInfo.canvas_height);
+
+                        FrameItem item = new FrameItem(bmp);
+                        item.Duration = duration_ms;
+                        // CurrentMs is the frame's start time, the sum of the earlier durations. With
+                        // the example above, that is 0, 100 and 250.
+                        item.CurrentMs = time;
+                        frames.Add(item);
+                        time += duration_ms;
                     }
 
-                    // Each frame's duration is the gap between its end timestamp and the previous
-                    // one's. For example, timestamps 100, 250 and 400 give durations 100, 150 and
-                    // 150.
-                    var duration_ms = (int)(timestamp_ms - timestamp_prev);
-                    timestamp_prev = (int)timestamp_ms;
-                    // BGRA output uses 4 bytes per pixel with no row padding, so a 320-pixel-wide
-                    // canvas has a 1280-byte stride.
-                    var srcStride = (int)animInfo.canvas_width * 4;
-                    var bmp = BgraFromData(imageBuffer, srcStride, (int)animInfo.canvas_width, (int)animInfo.canvas_height);
+                    var demuxer = libawebp.WebPAnimDecoderGetDemuxer(animDecoder);
 
-                    FrameItem item = new FrameItem(bmp);
-                    item.Duration = duration_ms;
-                    // CurrentMs is the frame's start time, the sum of the earlier durations. With
-                    // the example above, that is 0, 100 and 250.
-                    item.CurrentMs = time;
-                    frames.Add(item);
-                    time += duration_ms;
+                    if ((libawebp.WebPDemuxGetI(demuxer, LIBAWEBP.WebPFormatFeature.WEBP_FF_FORMAT_FLAGS) & LIBAWEBP.WebPFeatureFlags.EXIF_FLAG) != 0)
+                    {
+                        imageInfo.FromExif(libawebp, demuxer);
+                    }
                 }
-
-                var imageInfo = new ImageInfo();
-                var demuxer = libawebp.WebPAnimDecoderGetDemuxer(animDecoder);
-
-                if ((libawebp.WebPDemuxGetI(demuxer, LIBAWEBP.WebPFormatFeature.WEBP_FF_FORMAT_FLAGS) & LIBAWEBP.WebPFeatureFlags.EXIF_FLAG) != 0)
+                finally
                 {
-                    imageInfo.FromExif(libawebp, demuxer);
+                    // The demuxer belongs to the decoder, so EXIF must be read before the decoder is
+                    // deleted.
+                    libawebp.WebPAnimDecoderDelete(animDecoder);
                 }
-
-                // The demuxer belongs to the decoder, so EXIF must be read before the decoder is
-                // deleted.
-                libawebp.WebPAnimDecoderDelete(animDecoder);
 
                 // Resolution stays at its default of zero when no EXIF unit of 2 or 3 was read.
                 switch (imageInfo.exifResolutionUnit)
