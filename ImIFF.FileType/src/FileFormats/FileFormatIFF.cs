@@ -404,7 +404,7 @@ namespace FileFormats
                     throw new Exception("ReadHLU32: Not enough data");
                 u=(u<<8)+(uint)b;
             }
-            return (uint)u;
+            return u;
         }
 
         /// <summary>
@@ -641,7 +641,7 @@ namespace FileFormats
             if (ReadFully(stream, data, (int)chunkSize) != (int)chunkSize)
                 throw new Exception("DLTA chunk not enough data");
 
-            fixed (byte* wuck0 = scanLinesBuffer)
+            fixed (byte* pScanLines = scanLinesBuffer)
             {
                 int wIndex; // Index position of data to change
                 int dIndex; // Index in data stream
@@ -674,7 +674,7 @@ namespace FileFormats
                                     while (data1 != 0)
                                     {
                                         CheckDeltaRange(wIndex, 1, scanLinesBuffer.Length);
-                                        wuck0[wIndex] = dataChar;
+                                        pScanLines[wIndex] = dataChar;
                                         wIndex += row;
                                         --data1;
                                     }
@@ -689,7 +689,7 @@ namespace FileFormats
                                         while (data1 != 0)
                                         {
                                             CheckDeltaRange(wIndex, 1, scanLinesBuffer.Length);
-                                            wuck0[wIndex] = data[dIndex++];
+                                            pScanLines[wIndex] = data[dIndex++];
                                             wIndex += row;
                                             --data1;
                                         }
@@ -709,7 +709,7 @@ namespace FileFormats
             if (ReadFully(stream, data, (int)chunkSize) != (int)chunkSize)
                 throw new Exception("DLTA chunk not enough data");
 
-            fixed (byte* wuck0 = scanLinesBuffer,dp0 = data)
+            fixed (byte* pScanLines = scanLinesBuffer,dp0 = data)
             {
                 int plane;  // Plane counter 0..bmhd.planes-1
                 uint dIndex0,dIndex1;
@@ -779,7 +779,7 @@ namespace FileFormats
                                         while (data1 != 0)
                                         {
                                             CheckDeltaRange(wp, 2, scanLinesBuffer.Length);
-                                            *(short*)(wuck0+wp)=doubleWord;
+                                            *(short*)(pScanLines+wp)=doubleWord;
                                             wp+=srcModulo;
                                             data1--;
                                         }
@@ -795,7 +795,7 @@ namespace FileFormats
                                             {
                                                 CheckDeltaRange(dIndex1, 2, data.Length);
                                                 CheckDeltaRange(wp, 2, scanLinesBuffer.Length);
-                                                *(short*)(wuck0+wp)=*(short*)(dp0+(int)dIndex1);
+                                                *(short*)(pScanLines+wp)=*(short*)(dp0+(int)dIndex1);
                                                 dIndex1+=(uint)cblock_size;
                                                 wp+=srcModulo;
                                                 data1--;
@@ -815,7 +815,7 @@ namespace FileFormats
                                         while (data1 != 0)
                                         {
                                             CheckDeltaRange(wp, 4, scanLinesBuffer.Length);
-                                            *(int*)(wuck0+wp)=longWord;
+                                            *(int*)(pScanLines+wp)=longWord;
                                             wp+=srcModulo;
                                             data1--;
                                         }
@@ -831,7 +831,7 @@ namespace FileFormats
                                             {
                                                 CheckDeltaRange(dIndex1, 4, data.Length);
                                                 CheckDeltaRange(wp, 4, scanLinesBuffer.Length);
-                                                *(int*)(wuck0+wp)=*(int*)(dp0+(int)dIndex1);
+                                                *(int*)(pScanLines+wp)=*(int*)(dp0+(int)dIndex1);
                                                 dIndex1+=4;
                                                 wp+=srcModulo;
                                                 data1--;
@@ -854,7 +854,7 @@ namespace FileFormats
             if (ReadFully(stream, buf, (int)chunkSize) != (int)chunkSize)
                 throw new Exception("DLTA chunk not enough data");
 
-            fixed (byte* wuck0 = scanLinesBuffer,dp0 = buf)
+            fixed (byte* pScanLines = scanLinesBuffer,dp0 = buf)
             {
                 int plane;  // Plane counter 0..bmhd.planes-1
                 uint dIndex;
@@ -931,7 +931,7 @@ namespace FileFormats
                                         while (count2 != 0)
                                         {
                                             CheckDeltaRange(wp, 2, scanLinesBuffer.Length);
-                                            *(short*)(wuck0+wp)=doubleWord;
+                                            *(short*)(pScanLines+wp)=doubleWord;
                                             wp+=srcModulo;
                                             --count2;
                                         }
@@ -947,7 +947,7 @@ namespace FileFormats
                                             {
                                                 CheckDeltaRange(dIndex, 2, buf.Length);
                                                 CheckDeltaRange(wp, 2, scanLinesBuffer.Length);
-                                                *(short*)(wuck0+wp)=*(short*)(dp0+(int)dIndex);
+                                                *(short*)(pScanLines+wp)=*(short*)(dp0+(int)dIndex);
                                                 dIndex+=2;
                                                 wp+=srcModulo;
                                                 --count2;
@@ -967,7 +967,7 @@ namespace FileFormats
                                         while (count2 != 0)
                                         {
                                             CheckDeltaRange(wp, 4, scanLinesBuffer.Length);
-                                            *(uint*)(wuck0+wp)=longWord;
+                                            *(uint*)(pScanLines+wp)=longWord;
                                             wp+=srcModulo;
                                             --count2;
                                         }
@@ -983,7 +983,7 @@ namespace FileFormats
                                             {
                                                 CheckDeltaRange(dIndex, 4, buf.Length);
                                                 CheckDeltaRange(wp, 4, scanLinesBuffer.Length);
-                                                *(uint*)(wuck0+wp)=*(uint*)(dp0+(int)dIndex);
+                                                *(uint*)(pScanLines+wp)=*(uint*)(dp0+(int)dIndex);
                                                 dIndex+=4;
                                                 wp+=srcModulo;
                                                 --count2;
