@@ -294,8 +294,7 @@ namespace ControlExtensions
                     backPen.StartCap = System.Drawing.Drawing2D.LineCap.Round;
                     backPen.EndCap = System.Drawing.Drawing2D.LineCap.Round;
 
-                    const int radius = THUMBRADIUS_100;
-                    int radiusScaled = ScaleInt(radius);
+                    int radiusScaled = ScaleInt(THUMBRADIUS_100);
                     int widthScaled = 2 * radiusScaled;
 
                     // With r = radiusScaled, the slider runs from 6r to Width − 2r, centred at Height
@@ -361,34 +360,32 @@ namespace ControlExtensions
             int radius = r.Height / 2;
             int y = r.Y + radius;
 
-            int pos = 0;
-
             // For example, a 200 px slider at 2500 of 10000 ms puts the thumb 50 px from its left
             // end.
             int x = r.X + (int)(r.Width * PlayingMS / (float)OverallMs);
 
             // The part after the thumb is drawn in the fore colour, and each segment is skipped
             // when the thumb lies at or past that end.
-            if (x + 1 + pos < r.X + r.Width)
+            if (x + 1 < r.X + r.Width)
             {
-                g.DrawLine(backPen, x + 1 + pos, y, r.X + r.Width, y);
+                g.DrawLine(backPen, x + 1, y, r.X + r.Width, y);
             }
 
-            if (x + 1 + pos < r.X + r.Width)
+            if (x + 1 < r.X + r.Width)
             {
-                g.DrawLine(forePen, x + 1 + pos, y, r.X + r.Width, y);
+                g.DrawLine(forePen, x + 1, y, r.X + r.Width, y);
             }
 
-            if (x - pos > r.X)
+            if (x > r.X)
             {
                 // The elapsed part is drawn in the accent colour and stops half a pen width before
                 // the thumb centre.
-                g.DrawLine(backPen, r.X, y, x - backPen.Width / 2f - pos, y);
+                g.DrawLine(backPen, r.X, y, x - backPen.Width / 2f, y);
             }
 
-            if (x - pos > r.X)
+            if (x > r.X)
             {
-                g.DrawLine(accentPen, r.X, y, x - accentPen.Width / 2f - pos, y);
+                g.DrawLine(accentPen, r.X, y, x - accentPen.Width / 2f, y);
             }
 
             g.DrawEllipse(backPen, x - radius, y - radius, 2 * radius, 2 * radius);
@@ -397,16 +394,16 @@ namespace ControlExtensions
 
         private void DrawPlayButton(Graphics g, Rectangle r, Pen backPen, Pen forePen, Brush foreBrush)
         {
-            float sqrk = r.Height;
+            float side = r.Height;
             // This is the height of an equilateral triangle with side h. With integer division, h
             // = 16 gives √(256 − 64) ≈ 13.86, and left centres it, about 1.07 px in.
-            float sqH = (float)Math.Sqrt(r.Height * r.Height - r.Height / 2 * r.Height / 2);
-            float left = r.Left + (sqrk - sqH) / 2;
+            float triangleHeight = (float)Math.Sqrt(r.Height * r.Height - r.Height / 2 * r.Height / 2);
+            float left = r.Left + (side - triangleHeight) / 2;
 
             var points = new PointF[]
             {
             new PointF(left, r.Top),
-            new PointF(left + sqH, r.Top + sqrk / 2),
+            new PointF(left + triangleHeight, r.Top + side / 2),
             new PointF(left, r.Bottom)
             };
 
@@ -451,8 +448,7 @@ namespace ControlExtensions
         {
             if (ShowButtons && ControlsArea().Contains(e.Location))
             {
-                const int radius = THUMBRADIUS_100;
-                int radiusScaled = ScaleInt(radius);
+                int radiusScaled = ScaleInt(THUMBRADIUS_100);
                 int widthScaled = 2 * radiusScaled;
 
                 int y = ClientRectangle.Y + ClientRectangle.Height - widthScaled;
