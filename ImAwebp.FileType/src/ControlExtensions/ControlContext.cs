@@ -31,13 +31,13 @@ namespace ControlExtensions
             // Skipped while this is the helpers' own context, whose lookup would read this
             // dictionary again without end.
             if (UiHelpers.Context != this) UiHelpers.MapKeyToText("library");
-            var path0 = assembly.Location;
+            var dllPath = assembly.Location;
 
-            var path1 = !string.IsNullOrEmpty(DlcName)
-                ? Path.Combine(Path.GetDirectoryName(path0), Id + ".dlc")
-                : Path.ChangeExtension(path0, ".dlc");
+            var dlcPath = !string.IsNullOrEmpty(DlcName)
+                ? Path.Combine(Path.GetDirectoryName(dllPath), Id + ".dlc")
+                : Path.ChangeExtension(dllPath, ".dlc");
 
-            return UiHelpers.ReadDictionary(language, path0, path1);
+            return UiHelpers.ReadDictionary(language, dllPath, dlcPath);
         }
 
         private Dictionary<string, string> contextDictionary;
@@ -80,14 +80,14 @@ namespace ControlExtensions
         {
             // Contexts are cached by id alone, so later calls with the same id get the first
             // assembly and dlcName.
-            if (_contexts.TryGetValue(id, out ControlContext lctx) is false)
+            if (_contexts.TryGetValue(id, out ControlContext context) is false)
             {
                 UiHelpers.Test("GetContext: " + id + ": " + assembly.Location);
-                lctx = new ControlContext(id, assembly, dlcName);
-                _contexts[id] = lctx;
+                context = new ControlContext(id, assembly, dlcName);
+                _contexts[id] = context;
             }
 
-            return lctx;
+            return context;
         }
 
         public static ControlContext GetContext(Type type)

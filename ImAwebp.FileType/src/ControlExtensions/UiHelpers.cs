@@ -83,7 +83,7 @@ namespace ControlExtensions
         /// </summary>
         public static Dictionary<string, string> ReadDictionary(string language, string dllFilename, string dlcFilename)
         {
-            Dictionary<string, string> dl = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, string> dictionary = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             try
             {
                 language = "[" + language + "]";
@@ -103,8 +103,8 @@ namespace ControlExtensions
                             // line's leading spaces removed.
                             while (line.TrimEnd().EndsWith("\\"))
                             {
-                                string line2 = line.TrimEnd();
-                                line = line2.Remove(line2.Length - 1);
+                                string trimmedLine = line.TrimEnd();
+                                line = trimmedLine.Remove(trimmedLine.Length - 1);
                                 string nextLine = tr.ReadLine();
                                 if (nextLine == null) break;
                                 line += nextLine.TrimStart();
@@ -144,7 +144,7 @@ namespace ControlExtensions
                                             string[] result = trimmed.Split(new char[] { '=' }, 2);
                                             if (result.Length == 2)
                                             {
-                                                dl[currentKey] = result[1].Replace("\\n", "\n");
+                                                dictionary[currentKey] = result[1].Replace("\\n", "\n");
                                             }
                                         }
                                     }
@@ -164,7 +164,7 @@ namespace ControlExtensions
                                         if (s.Length == 2)
                                         {
                                             currentKey = s[0].Trim();
-                                            dl[currentKey] = s[1].Replace("\\n", "\n");
+                                            dictionary[currentKey] = s[1].Replace("\\n", "\n");
                                             keyLevel = 0;
                                         }
                                     }
@@ -190,7 +190,7 @@ namespace ControlExtensions
                        MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
 
-            return dl;
+            return dictionary;
         }
     }
 }
