@@ -119,8 +119,8 @@ namespace FileFormats
                         // Each frame's duration is the gap between its end timestamp and the previous
                         // one's. For example, timestamps 100, 250 and 400 give durations 100, 150 and
                         // 150.
-                        var duration_ms = (int)(timestamp_ms - timestamp_prev);
-                        timestamp_prev = (int)timestamp_ms;
+                        var duration_ms = timestamp_ms - timestamp_prev;
+                        timestamp_prev = timestamp_ms;
                         // BGRA output uses 4 bytes per pixel with no row padding, so a 320-pixel-wide
                         // canvas has a 1280-byte stride.
                         var srcStride = (int)animInfo.canvas_width * 4;

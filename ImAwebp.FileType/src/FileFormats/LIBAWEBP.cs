@@ -340,14 +340,14 @@ namespace FileFormats
         /// <summary>
         /// Creates an animation encoder
         /// </summary>
-        /// <returns>Returns a pointer the curator of the encoder</returns>
+        /// <returns>Returns a pointer to the encoder</returns>
         public IntPtr WebPAnimEncoderNew(int width, int height, ref WebPAnimEncoderOptions enc_options)
         {
             var webPAnimEncoderNewInternal = _libawebp.GetDelegateForFunction<Delegates.WebPAnimEncoderNewInternal>();
             // Returns IntPtr.Zero on failure. A non-null encoder must be released with
             // WebPAnimEncoderDelete.
-            var curator = webPAnimEncoderNewInternal(width, height, ref enc_options, WEBP_MUX_ABI_VERSION);
-            return curator;
+            var enc = webPAnimEncoderNewInternal(width, height, ref enc_options, WEBP_MUX_ABI_VERSION);
+            return enc;
         }
 
         /// <summary>
@@ -796,7 +796,7 @@ namespace FileFormats
             /// Values 0 to 2 match the native format codes.
             /// </summary>
             undefined = 0,                    // undefined type
-            loosy = 1,                        // Loosy image
+            lossy = 1,                        // Lossy image
             lossless = 2,                     // Lossless image
         }
 
