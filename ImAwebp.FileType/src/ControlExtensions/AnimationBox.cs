@@ -26,7 +26,7 @@ namespace ControlExtensions
         private long _PlayingMS;
 
         /// <summary>
-        /// Gets or sets the current playing position in milliseconds. Should from 0 to OverallMs.
+        /// Gets or sets the current playing position in milliseconds. Should be from 0 to OverallMs.
         /// </summary>
         public long PlayingMS
         {
@@ -126,7 +126,7 @@ namespace ControlExtensions
         private bool _AnimationPlaying = true;
 
         /// <summary>
-        /// Gets or sets conresponds to the button. Whether the animation is playing or paused
+        /// Gets or sets, as the button shows, whether the animation is playing or paused
         /// </summary>
         public bool AnimationPlaying
         {

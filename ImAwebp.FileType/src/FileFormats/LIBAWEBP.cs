@@ -25,7 +25,7 @@ namespace FileFormats
         static string _ResourcesBasename;
 
         /// <summary>
-        /// Holds the dynamic link libary.
+        /// Holds the dynamic link library.
         /// </summary>
         static DynamicNativeLibrary _libawebp;
 
@@ -142,7 +142,7 @@ namespace FileFormats
         }
 
         /// <summary>
-        /// Gets the the resource associated with the AWEBP dll that is relevant to the architecture of the assembly (x64 / x32).
+        /// Gets the resource associated with the AWEBP dll that is relevant to the architecture of the assembly (x64 / x32).
         /// </summary>
         static byte[] GetResource()
         {
@@ -195,7 +195,7 @@ namespace FileFormats
         }
 
         /// <summary>
-        /// Get the delagets for all the native functions.
+        /// Get the delegates for all the native functions.
         /// </summary>
         private void GetDelegates()
         {
@@ -326,7 +326,7 @@ namespace FileFormats
             return Marshal.PtrToStringAnsi(error);
         }
         /// <summary>
-        /// Initializes the encoder options for the anumation encoder.
+        /// Initializes the encoder options for the animation encoder.
         /// </summary>
         /// <returns>True if successful</returns>
         public bool WebPAnimEncoderOptionsInit(ref WebPAnimEncoderOptions enc_options)
@@ -894,7 +894,7 @@ namespace FileFormats
             private unsafe byte* pad4;
             private unsafe byte* pad5;
 
-            // we get a lot of missaligned byte warnings unless this is here.
+            // we get a lot of misaligned byte warnings unless this is here.
             private UInt32 pad6_1;
             private UInt32 pad6_2;
             private UInt32 pad6_3;
@@ -973,7 +973,7 @@ namespace FileFormats
             /// bgcolor packs four 8-bit channels into one 32-bit value.
             /// </summary>
             public UInt32 bgcolor;       // Background color of the canvas stored (in MSB order) as : Blue  Green  Red  Alpha
-            public Int32 loop_count;    // Number of times to repeat the animation (0 = inifinite). Valid range is 0 - 65535.
+            public Int32 loop_count;    // Number of times to repeat the animation (0 = infinite). Valid range is 0 - 65535.
         }
 
         [StructLayout(LayoutKind.Sequential)]
@@ -1242,7 +1242,7 @@ namespace FileFormats
         /// Chunk numbers are 1-based and 0 asks for the last one, which is why LAST_CHUNK is 0.
         /// </summary>
         public const int LAST_CHUNK = 0; // Dummy chunk at end marker. Don't want to know about it.
-        public const int FIRST_CHUNK = 1; // Firtst and only image / Frame. Position in animation unknown
+        public const int FIRST_CHUNK = 1; // First and only image / Frame. Position in animation unknown
 
         /// <summary>
         /// The webp container that holds raw image data.
@@ -1253,7 +1253,7 @@ namespace FileFormats
             /// <summary>
             /// Default constructor
             /// </summary>
-            /// <remarks>This constructor is not implimented in any struct in libwebp.</remarks>
+            /// <remarks>This constructor is not implemented in any struct in libwebp.</remarks>
             public unsafe WebPData(byte* data, Int32 data_length)
             {
                 // The struct only borrows the pointer. The caller keeps ownership and must keep
@@ -1271,9 +1271,9 @@ namespace FileFormats
                 this.size = data_length;
             }
             /// <summary>
-            /// The bistream
+            /// The bitstream
             /// </summary>
-            public IntPtr bytes;     // read accesss more specific than [MarshalAs(UnmanagedType.LPArray)]
+            public IntPtr bytes;     // read access more specific than [MarshalAs(UnmanagedType.LPArray)]
             /// <summary>
             /// Size of data
             /// </summary>
